@@ -1,0 +1,82 @@
+using System;
+using System.Collections;
+using System.Configuration.Install;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.ServiceProcess;
+
+namespace vpndagent
+{
+    internal class Start : Installer
+    {
+        private static readonly string SvcAppname = "vpndagent";
+        
+        public Start()
+        {
+            var serviceProcessInstaller = new ServiceProcessInstaller();
+            var serviceInstaller = new ServiceInstaller();
+            serviceProcessInstaller.Account = ServiceAccount.LocalSystem;
+            serviceInstaller.StartType = ServiceStartMode.Automatic;
+            serviceInstaller.ServiceName = SvcAppname;
+            Installers.Add(serviceProcessInstaller);
+            Installers.Add(serviceInstaller);
+        }
+
+      private static int install_uninstall(bool uninstall, string[] args)
+            {
+            try
+            {
+                var txi = new TransactedInstaller();
+                if (uninstall == false)
+                {
+                    var contextParams = new ArrayList();
+                    contextParams.Add($"/assemblypath={Assembly.GetExecutingAssembly().Location}");
+                    contextParams.Add("/logToConsole=false");
+                    contextParams.Add("/showCallStack");
+                    var context = new InstallContext(Path.Combine(WindowsPaths.MainFolderLogPath, "vpndagent.log"), contextParams.ToArray(typeof(string)) as string[]);
+                    txi.Installers.Add(new Start());
+                    txi.Context = context;
+                    txi.Install(new Hashtable());
+                    LogWrapper.WriteLine("Installation successful");
+                    args.ToList().RemoveRange(0, 1);
+                    return (int)ReturnCodes.ERROR_SUCCESS;
+                }
+                txi.Uninstall(null);
+                return (int)ReturnCodes.ERROR_SUCCESS;
+            }
+            catch (Exception e)
+            {
+                LogWrapper.WriteLine(e.InnerException?.Message + e.StackTrace);
+                return 1;
+            }
+        }
+
+        private static int Main(string[] args)
+        {
+            WindowsPaths.Init(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location));
+
+            if (!Directory.Exists(WindowsPaths.MainFolderLogPath))
+            {
+                Directory.CreateDirectory(WindowsPaths.MainFolderLogPath);
+            }
+            LogWrapper.FolderPath = WindowsPaths.MainFolderLogPath;
+            LogWrapper.WriteWithoutDataLine("----------------------------------------------------------");
+            if (null != args && 0 < args.Length)
+            {
+                var arg = args[0];
+                if (arg.Equals(@"-i") || arg.Equals(@"-u"))
+                {
+                    return install_uninstall((arg.Equals(@"-u")), args);
+                }
+            }
+            else
+            {
+                Console.WriteLine(@"no arguments!");
+            }
+
+            ServiceBase.Run(new vpndagent(args));
+            return 0;
+        }
+    }
+}
