@@ -11,6 +11,11 @@ namespace vpndagent
         public const int ReturnFail = 300;
     }
 
+    public enum ErrorCodes
+    {
+        needReboot = 3010
+    }
+
     public static class ReturnCodes
     {
         public const int ERROR_SUCCESS = 0;

@@ -1,0 +1,38 @@
+using System.IO;
+using Xunit;
+
+namespace Tests
+{
+    public class AgentTests
+    {
+        [Fact]
+        public void RunsAnEmptyCommandsFileAndKeepsItsCheckTimer()
+        {
+            using (var run = new AgentRun())
+            {
+                run.Start(run.Share);
+                run.WaitForLog("Creating timer for checking commands.xml");
+                var local = File.ReadAllText(Path.Combine(run.Agent, "data", "report.private.xml"));
+                Assert.Contains("<Architecture>", local);
+                Assert.Contains("<State>Free</State>", run.ShareReport());
+                var log = run.LogText();
+                Assert.True(log.IndexOf("New service status - Busy") < log.LastIndexOf("New service status - Free"));
+                run.Stop();
+                Assert.Contains("Service stopped", run.LogText());
+            }
+        }
+
+        [Fact]
+        public void RetriesByTimerWhenTheShareLacksParameters()
+        {
+            using (var run = new AgentRun())
+            {
+                File.Delete(Path.Combine(run.Share, "parameters.xml"));
+                run.Start(run.Share);
+                run.WaitForLog("Creating timer for download initial file");
+                run.Stop();
+                Assert.Contains("Service stopped", run.LogText());
+            }
+        }
+    }
+}
