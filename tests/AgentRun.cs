@@ -9,7 +9,8 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// One run of the agent as a service under mono-service, in a folder of its own with its own share and registry.
+    /// One run of the agent as a service under mono-service, in a folder of its own with its own share and
+    /// registry, and with the stand-ins of stubs/ where the agent looks for the programs it starts.
     /// </summary>
     public sealed class AgentRun : IDisposable
     {
@@ -17,20 +18,44 @@ namespace Tests
         public string Agent => Path.Combine(Root, "agent");
         public string Share => Path.Combine(Root, "share");
         public string Log => Path.Combine(Agent, "log", "vpndagent.log");
+        public string StubDir => Path.Combine(Root, "stub");
         private string Lock => Path.Combine(Root, "agent.lock");
+        public static readonly string Repository = FindRepository(AppDomain.CurrentDomain.BaseDirectory);
+        private static readonly string StubBuild = Path.Combine(Repository, "stubs", "bin", "Debug", "net48");
         private Process _service;
 
         public AgentRun(string parametersInner = "", string commandsInner = "", string watermark = "c1")
         {
             Directory.CreateDirectory(Agent);
             Directory.CreateDirectory(Share);
+            foreach (var name in new[] { "bin/msiexec.exe", "bin/wusa.exe", "bin/cmd.exe", "agent/notifs/rbt_notif.exe", "agent/notifs/rks_notif.exe" })
+                Stub(Path.Combine(Root, name));
             var exe = typeof(vpndagent.Report).Assembly.Location;
             File.Copy(exe, Path.Combine(Agent, Path.GetFileName(exe)));
             File.WriteAllText(Path.Combine(Share, "parameters.xml"),
                 $"<Root><AgentId>a1</AgentId><Watermark>p1</Watermark><CommandFile>{Share}/commands.xml</CommandFile>" +
-                $"<StartTime>2020-01-01T00:00:00Z</StartTime><CheckForNewCommandsMinutes>1</CheckForNewCommandsMinutes><TimeToLiveDays>30</TimeToLiveDays>{parametersInner}</Root>");
+                $"<StartTime>2020-01-01T00:00:00Z</StartTime><CheckForNewCommandsMinutes>1</CheckForNewCommandsMinutes><TimeToLiveDays>30</TimeToLiveDays>{parametersInner.Replace("SHARE", Share)}</Root>");
             WriteCommands(commandsInner, watermark);
         }
+
+        private static string FindRepository(string dir) =>
+            File.Exists(Path.Combine(dir, "Programs.sln")) ? dir : FindRepository(Path.GetDirectoryName(dir.TrimEnd('/')));
+
+        public void Stub(string path)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.Copy(Path.Combine(StubBuild, "stub.exe"), path, true);
+        }
+
+        public void ExitCodes(string stub, params int[] codes)
+        {
+            Directory.CreateDirectory(StubDir);
+            File.WriteAllLines(Path.Combine(StubDir, stub + ".exit"), Array.ConvertAll(codes, c => c.ToString()));
+        }
+
+        public string Calls() => File.Exists(Path.Combine(StubDir, "calls.log")) ? File.ReadAllText(Path.Combine(StubDir, "calls.log")) : "";
+
+        public string Private(string name) => File.ReadAllText(Path.Combine(Agent, "data", name));
 
         public void WriteCommands(string inner, string watermark) =>
             File.WriteAllText(Path.Combine(Share, "commands.xml"),
@@ -44,6 +69,10 @@ namespace Tests
             };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Root, "registry");
+            info.EnvironmentVariables["STUB_DIR"] = StubDir;
+            info.EnvironmentVariables["PATH"] = Path.Combine(Root, "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
+            info.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(StubBuild, "libmovefileex.so");
+            Directory.CreateDirectory(StubDir);
             _service = Process.Start(info);
         }
 

@@ -225,6 +225,8 @@ namespace vpndagent
             }
 
 
+            // Установщику нужна перезагрузка - команда завершится после нее
+            commandNotCompleted = (int)ErrorCodes.needReboot == retCode;
             ReportStepResult(ref report, "/Root/InstallProduct", data, "Success", "0", retCode.ToString());
             return retCode;
         }
@@ -295,7 +297,8 @@ namespace vpndagent
         {
             LogWrapper.WriteLine("Processing installation error code");
 
-            int retCode = 0;
+            // Неизвестный код ошибки остается ошибкой
+            int retCode = errorCode;
 
             //Если возникла потребность накатить патчи
             if (536870912 == errorCode)

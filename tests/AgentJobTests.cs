@@ -1,0 +1,125 @@
+using System.Diagnostics;
+using System.Text.RegularExpressions;
+using System.IO;
+using System.Xml;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Each command of the agent, run as a service on the stand-ins of stubs/.
+    /// </summary>
+    public class AgentJobTests
+    {
+        private static string Install(string netInstall) =>
+            $"<InstallProduct><ProductId>client</ProductId><ProductVersion>4.5.1</ProductVersion>" +
+            $"<ProductSourcex64>SHARE/client_4.5.1.exe</ProductSourcex64><ProductSourcex86>SHARE/client_4.5.1.exe</ProductSourcex86>" +
+            $"<NetFramework><Version>4.8</Version><InstallIfRequired>{netInstall}</InstallIfRequired>" +
+            $"<Sourcex64>SHARE/netfx_528040.exe</Sourcex64><Sourcex86>SHARE/netfx_528040.exe</Sourcex86></NetFramework>" +
+            "<Reboot><NotifyUserIfRequired>yes</NotifyUserIfRequired><NotifyPeriodMinutes>60</NotifyPeriodMinutes></Reboot></InstallProduct>";
+
+        private static string Command(int number, string name, string action = "Done", int goTo = 0) =>
+            $"<Command><Number>{number}</Number><Name>{name}</Name><OnError><Action>{action}</Action><GoTo>{goTo}</GoTo></OnError></Command>";
+
+        private static AgentRun InstallRun(string commands, string extraParameters = "", string netInstall = "yes")
+        {
+            var run = new AgentRun(Install(netInstall) + extraParameters, commands);
+            run.Stub(Path.Combine(run.Share, "client_4.5.1.exe"));
+            run.Stub(Path.Combine(run.Share, "netfx_528040.exe"));
+            return run;
+        }
+
+        private static void RunToFree(AgentRun run, params string[] args)
+        {
+            run.Start(args);
+            run.WaitForLog("Creating timer for checking commands.xml");
+            run.Stop();
+        }
+
+        [Fact]
+        public void InstallsDotNetAndProductThenFindsTheSameVersionInstalled()
+        {
+            using (var run = InstallRun(Command(1, "InstallProduct") + Command(2, "InstallProduct")))
+            {
+                RunToFree(run, run.Share);
+                Assert.Contains("netfx_528040 /q /norestart", run.Calls());
+                Assert.Single(Regex.Matches(run.Calls(), "client_4.5.1 -quiet"));
+                Assert.Contains("<ResultCode>100</ResultCode>", run.ShareReport());
+                Assert.Contains("<State>Free</State>", run.ShareReport());
+            }
+        }
+
+        [Fact]
+        public void MissingDotNetThatMayNotBeInstalledFailsWith200()
+        {
+            using (var run = InstallRun(Command(1, "InstallProduct"), netInstall: "no"))
+            {
+                RunToFree(run, run.Share);
+                Assert.Contains("<ResultCode>200</ResultCode>", run.ShareReport());
+                Assert.DoesNotContain("client_4.5.1", run.Calls());
+            }
+        }
+
+        [Fact]
+        public void FailingSetupIsReportedAndDoneRemovesTheOtherCommands()
+        {
+            using (var run = InstallRun(Command(1, "InstallProduct") + Command(2, "SelfDestruction")))
+            {
+                run.ExitCodes("client_4.5.1", 3);
+                RunToFree(run, run.Share);
+                Assert.Contains("<Result>Fail</Result>", run.ShareReport());
+                Assert.Contains("<ErrorCode>3</ErrorCode>", run.ShareReport());
+                Assert.DoesNotContain("<Command>", run.Private("commands.private.xml"));
+                Assert.DoesNotContain("cmd ", run.Calls());
+            }
+        }
+
+        [Fact]
+        public void GoToSkipsToItsCommandAndContinueGoesOnWithTheNext()
+        {
+            using (var run = InstallRun(Command(1, "InstallProduct", "GoTo", 3) + Command(2, "SelfDestruction") +
+                                        Command(3, "InstallProduct", "Continue") + Command(4, "SelfDestruction")))
+            {
+                run.ExitCodes("client_4.5.1", 3);
+                RunToFree(run, run.Share);
+                Assert.Equal(2, Regex.Matches(run.Calls(), "client_4.5.1 -quiet").Count);
+                Assert.Single(Regex.Matches(run.Calls(), "cmd /c"));
+            }
+        }
+
+        [Fact]
+        public void AfterTheRebootTheAgentReportsItAndGoesOn()
+        {
+            using (var run = InstallRun(Command(1, "InstallProduct")))
+            {
+                RunToFree(run, run.Share);
+                // A stand-in cannot exit with 3010 (a process's exit code has 8 bits here): the state it leaves is set.
+                var parameters = new XmlDocument();
+                parameters.Load(Path.Combine(run.Agent, "data", "parameters.private.xml"));
+                parameters.SelectSingleNode("/Root/Temp/State").InnerText = "Wait";
+                parameters.SelectSingleNode("/Root/Temp/WaitFor").InnerText = "Reboot";
+                parameters.Save(Path.Combine(run.Agent, "data", "parameters.private.xml"));
+                File.WriteAllText(Path.Combine(run.Agent, "data", "RebootRequired"), "");
+                run.WriteCommands(Command(1, "SelfDestruction"), "c1");
+                File.Copy(Path.Combine(run.Share, "commands.xml"), Path.Combine(run.Agent, "data", "commands.private.xml"), true);
+
+                run.Start();
+                run.WaitForLog("Service waiting for - Reboot");
+                run.Stop();
+                File.WriteAllText(Path.Combine(run.StubDir, "pending-deletes"), Path.Combine(run.Agent, "data") + "\\RebootRequired\n");
+                Reboot(run);
+                run.Start();
+                run.WaitForLog("Command - SelfDestruction");
+                run.Stop();
+                Assert.Contains("Changing /Root/InstallProduct/Reboot/Result. New value - Success", run.LogText());
+            }
+        }
+
+        private static void Reboot(AgentRun run)
+        {
+            var info = new ProcessStartInfo("sh", Path.Combine(AgentRun.Repository, "stubs", "reboot.sh")) { UseShellExecute = false };
+            info.EnvironmentVariables["STUB_DIR"] = run.StubDir;
+            Process.Start(info).WaitForExit();
+        }
+    }
+}
