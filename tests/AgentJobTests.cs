@@ -115,6 +115,126 @@ namespace Tests
             }
         }
 
+        private const string Uninstall = "<UninstallProduct><ProductId>client</ProductId><KeepUserData>yes</KeepUserData></UninstallProduct>";
+
+        [Fact]
+        public void UninstallWaitsForAUserThenRemovesTheProductKeepingUserData()
+        {
+            using (var run = InstallRun(Command(1, "InstallProduct") + Command(2, "UninstallProduct") + Command(3, "InstallProduct"), Uninstall))
+            {
+                run.Start(run.Share);
+                run.WaitForLog("No active session");
+                Assert.Contains("<State>Wait</State>", run.ShareReport());
+                Assert.Contains("<WaitFor>Login</WaitFor>", run.Private("parameters.private.xml"));
+                run.Stop();
+                using (run.StartUser())
+                {
+                    run.Start();
+                    run.WaitForLog("Processing commands ends successfully");
+                    run.Stop();
+                }
+                Assert.Matches("msiexec /x \\{[0-9A-F-]{36}\\} /qn /norestart KEEPUSERDATA=1", run.Calls());
+                Assert.Equal("Success", Element(run.ShareReport(), "/Root/UninstallProduct/Result"));
+                Assert.Equal(2, Regex.Matches(run.Calls(), "client_4.5.1 -quiet").Count);
+            }
+        }
+
+        private static string KeySetup(string type) =>
+            "<RunRocKeySetup><ProductId>client</ProductId><LoadConfig>yes</LoadConfig><ConfigFile>SHARE/keys.cfg</ConfigFile>" +
+            $"<NotifyPeriodMinutes>60</NotifyPeriodMinutes><Run><Type>{type}</Type><NotifyUserIfManual>yes</NotifyUserIfManual></Run></RunRocKeySetup>";
+
+        private static AgentRun KeySetupRun(string type, string commands)
+        {
+            var run = InstallRun(commands, KeySetup(type));
+            File.WriteAllText(Path.Combine(run.Share, "keys.cfg"), "config");
+            return run;
+        }
+
+        [Fact]
+        public void AutomaticKeySetupLoadsTheConfigAndRunsTheRolloutClientThenFindsTheKeysSetUp()
+        {
+            using (var run = KeySetupRun("auto", Command(1, "InstallProduct") + Command(2, "RunRocKeySetup") + Command(3, "RunRocKeySetup")))
+            {
+                RunToFree(run, run.Share);
+                Assert.True(File.Exists(Path.Combine(run.StubDir, "products", "client", "keys.cfg")));
+                Assert.Single(Regex.Matches(run.Calls(), Path.GetFileNameWithoutExtension(vpndagent.WindowsPaths.RocKeySetupName)));
+                Assert.Contains("Changing /Root/RunRocKeySetup/Run/ResultCode. New value - 0", run.LogText());
+                Assert.Equal("100", Element(run.ShareReport(), "/Root/RunRocKeySetup/Run/ResultCode"));
+            }
+        }
+
+        [Fact]
+        public void ManualKeySetupNotifiesTheUserAndGoesOnOnceTheKeysAreSetUp()
+        {
+            using (var run = KeySetupRun("manual", Command(1, "InstallProduct") + Command(2, "RunRocKeySetup")))
+            {
+                run.ExitCodes("rks_notif", 5);
+                run.Start(run.Share);
+                run.WaitForLog("Creating rks timer with period - 300000 msec");
+                Assert.Contains("<State>Wait</State>", run.ShareReport());
+                Assert.Contains("rks_notif 60", run.Calls());
+                Assert.Equal("5", Element(run.Private("parameters.private.xml"), "/Root/RunRocKeySetup/NotifyPeriodMinutes"));
+
+                Process.Start(Path.Combine(run.StubDir, "products", "client", vpndagent.WindowsPaths.RocKeySetupName)).WaitForExit();
+                run.WaitForLog("Processing commands ends successfully", 180);
+                run.Stop();
+                Assert.Equal("Success", Element(run.ShareReport(), "/Root/RunRocKeySetup/Run/Result"));
+                Assert.Equal("Free", Element(run.ShareReport(), "/Root/State"));
+            }
+        }
+
+        [Fact]
+        public void TimeToLiveEndsInSelfDestruction()
+        {
+            using (var run = new AgentRun())
+            {
+                File.WriteAllText(Path.Combine(run.Share, "commands.xml"), "<Root><Watermark>c1</Watermark><Timestamp>2020-01-01T00:00:00</Timestamp></Root>");
+                run.Start(run.Share);
+                run.WaitForLog("Starting " + Path.Combine(run.Agent, "sd.bat"), 90);
+                run.Stop();
+                Assert.Contains("Self Destruction", run.LogText());
+                Assert.Contains("sc delete vpndagent", File.ReadAllText(Path.Combine(run.Agent, "sd.bat")));
+                run.WaitFor(() => run.Calls().Contains("cmd /c " + Path.Combine(run.Agent, "sd.bat")), "cmd call");
+                Assert.Equal("SelfDestruction", Element(run.ShareReport(), "/Root/CurrentCommand"));
+            }
+        }
+
+        [Fact]
+        public void CancelFileRemovesAllCommandsAndPublishesTheReport()
+        {
+            using (var run = InstallRun(Command(1, "InstallProduct") + Command(2, "SelfDestruction")))
+            {
+                File.WriteAllText(Path.Combine(run.Share, "commands.cancel"), "");
+                RunToFree(run, run.Share);
+                Assert.Equal("Cancel", Element(run.ShareReport(), "/Root/State"));
+                Assert.DoesNotContain("<Command>", run.Private("commands.private.xml"));
+                Assert.Equal("", run.Calls());
+                Assert.True(File.Exists(Path.Combine(run.Share, "vpndagent.log")));
+            }
+        }
+
+        [Fact]
+        public void CheckTimerIgnoresTheSameWatermarkAndTakesUpANewOne()
+        {
+            using (var run = new AgentRun())
+            {
+                run.Start(run.Share);
+                run.WaitForLog("Command files are equal", 90);
+                run.WriteCommands(Command(1, "SelfDestruction"), "c2");
+                run.WaitForLog("Saving new commands.xml", 90);
+                run.WaitForLog("Command - SelfDestruction");
+                run.Stop();
+                Assert.Equal("c2", Element(run.ShareReport(), "/Root/CommandsWatermark"));
+            }
+        }
+
+        private static string Element(string xml, string path)
+        {
+            var document = new XmlDocument();
+            document.LoadXml(xml.TrimStart('\uFEFF'));
+            return document.SelectSingleNode(path)?.InnerText;
+        }
+
         private static void Reboot(AgentRun run)
         {
             var info = new ProcessStartInfo("sh", Path.Combine(AgentRun.Repository, "stubs", "reboot.sh")) { UseShellExecute = false };

@@ -85,6 +85,20 @@ namespace Tests
             File.Delete(Lock);
         }
 
+        /// <summary>A logged-on user: a process named explorer, as the agent looks for it.</summary>
+        public IDisposable StartUser()
+        {
+            File.Copy("/bin/sleep", Path.Combine(Root, "explorer"), true);
+            return new User(Process.Start(Path.Combine(Root, "explorer"), "600"));
+        }
+
+        private sealed class User : IDisposable
+        {
+            private readonly Process _process;
+            public User(Process process) => _process = process;
+            public void Dispose() { _process.Kill(); _process.WaitForExit(); }
+        }
+
         public string LogText() => File.Exists(Log) ? File.ReadAllText(Log) : "";
 
         public string ShareReport() => File.Exists(Path.Combine(Share, "report.xml")) ? File.ReadAllText(Path.Combine(Share, "report.xml")) : "";
@@ -110,6 +124,8 @@ namespace Tests
                 if (!_service.HasExited) _service.Kill();
             }
             Directory.Delete(Root, true);
+            var keys = string.Format(vpndagent.WindowsPaths.SharedCfgPath, "client");
+            if (Directory.Exists(keys)) Directory.Delete(keys, true);
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -32,6 +33,23 @@ namespace Tests
                 run.WaitForLog("Creating timer for download initial file");
                 run.Stop();
                 Assert.Contains("Service stopped", run.LogText());
+            }
+        }
+    
+        [Fact]
+        public void InstallsAndRemovesTheService()
+        {
+            using (var run = new AgentRun())
+            {
+                foreach (var arg in new[] { "-i", "-u" })
+                {
+                    var info = new ProcessStartInfo("mono", Path.Combine(run.Agent, "vpndagent.exe") + " " + arg) { UseShellExecute = false };
+                    info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(run.Root, "registry");
+                    var process = Process.Start(info);
+                    process.WaitForExit();
+                    Assert.Equal(0, process.ExitCode);
+                }
+                Assert.Contains("Installation successful", run.LogText());
             }
         }
     }

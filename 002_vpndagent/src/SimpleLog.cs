@@ -68,9 +68,8 @@ namespace vpndagent
         /// <param name="msg">строка, которую хотим записать в лог</param>
         public void WriteLine(string msg)
         {
-            // "hh" is the 12-hour clock with no AM/PM marker, so 01 and 13 o'clock stamp the same;
-            // the added "\n" leaves an extra blank line after each entry.
-            _file.WriteLine(DateTime.Now.ToString("yyyy.MM.dd_hh.mm.ss") + ": " + msg + "\n");
+            // "HH" is the 24-hour clock; the added "\n" leaves an extra blank line after each entry.
+            _file.WriteLine(DateTime.Now.ToString("yyyy.MM.dd_HH.mm.ss") + ": " + msg + "\n");
             _file.Flush();
         }
         /// <summary>

@@ -28,15 +28,15 @@ namespace vpndagent
             try
             {
                 var txi = new TransactedInstaller();
+                var contextParams = new ArrayList();
+                contextParams.Add($"/assemblypath={Assembly.GetExecutingAssembly().Location}");
+                contextParams.Add("/logToConsole=false");
+                contextParams.Add("/showCallStack");
+                var context = new InstallContext(Path.Combine(WindowsPaths.MainFolderLogPath, "vpndagent.log"), contextParams.ToArray(typeof(string)) as string[]);
+                txi.Installers.Add(new Start());
+                txi.Context = context;
                 if (uninstall == false)
                 {
-                    var contextParams = new ArrayList();
-                    contextParams.Add($"/assemblypath={Assembly.GetExecutingAssembly().Location}");
-                    contextParams.Add("/logToConsole=false");
-                    contextParams.Add("/showCallStack");
-                    var context = new InstallContext(Path.Combine(WindowsPaths.MainFolderLogPath, "vpndagent.log"), contextParams.ToArray(typeof(string)) as string[]);
-                    txi.Installers.Add(new Start());
-                    txi.Context = context;
                     txi.Install(new Hashtable());
                     LogWrapper.WriteLine("Installation successful");
                     args.ToList().RemoveRange(0, 1);
