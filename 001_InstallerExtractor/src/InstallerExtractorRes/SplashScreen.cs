@@ -95,11 +95,13 @@ namespace InstallerExtractorRes
                 if (productName.IndexOf("coordinator", InvariantCultureIgnoreCase) != -1)
                 {
                     Preloader.GifSource = "pack://application:,,,/Resources/Img/green.gif";
+                    Preloader.StartOnLoaded = true;
                     StartWindowGrid.Background = (Brush)converter.ConvertFrom("#239B69");
                     return;
                 }
 
                 Preloader.GifSource = "pack://application:,,,/Resources/Img/blue.gif";
+                Preloader.StartOnLoaded = true;
                 StartWindowGrid.Background = (Brush)converter.ConvertFrom("#0093C4");
             });
         }
@@ -131,6 +133,7 @@ namespace InstallerExtractorRes
                 }
 
                 ExtractionProgress = args.Progress;
+                IsExtracting = args.LongOperation;
                 // Long operations, and callers passing showWindow false, update the text without
                 // showing or activating the window again.
                 if (!showWindow || args.LongOperation)

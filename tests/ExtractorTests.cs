@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using InstallerExtractor;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The bootstrapper's launch checks and extraction, which touch no WPF type and so run under Mono.
+    /// </summary>
+    public class ExtractorTests
+    {
+        private static readonly string Folder = Path.GetDirectoryName(typeof(ExtractorTests).Assembly.Location);
+
+        // The program itself under mono, with a registry of its own; an exit code keeps its low 8 bits here.
+        private static int RunProgram(string args, int? dotNetRelease)
+        {
+            var registry = Path.Combine(Path.GetTempPath(), "registry-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(registry);
+            try
+            {
+                if (dotNetRelease != null)
+                    Start(Path.Combine(AgentRun.Repository, "stubs", "bin", "Debug", "net48", "stub.exe"), "", registry, "netfx_" + dotNetRelease);
+                return Start(Path.Combine(Folder, "InstallerExtractor.exe"), args, registry, null);
+            }
+            finally
+            {
+                if (Directory.Exists(registry)) Directory.Delete(registry, true);
+            }
+        }
+
+        private static int Start(string exe, string args, string registry, string copyName)
+        {
+            if (copyName != null)
+            {
+                var copy = Path.Combine(registry, copyName + ".exe");
+                File.Copy(exe, copy, true);
+                exe = copy;
+            }
+            var info = new ProcessStartInfo("mono", exe + " " + args) { UseShellExecute = false };
+            info.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables["STUB_DIR"] = registry;
+            using (var process = Process.Start(info))
+            {
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
+
+        private static bool Validate(WaitHandle instance, string[] args, ExtractorProperties props, out int code)
+        {
+            ExtractorProperties.Value.ParseCmd(args);
+            return LaunchCondition.Validate(instance, args, LogWrapper.Instance.Options, props ?? ExtractorProperties.Value, out code);
+        }
+
+        [Fact]
+        public void UnsignedProgramIsRefused()
+        {
+            Assert.Equal((int)RunnerErrorCode.InvalidCert, RunProgram("", 528040));
+        }
+
+        [Fact]
+        public void DotNetCheckReadsTheReleaseValueAndChecksOnlyStops()
+        {
+            Assert.Equal((int)RunnerErrorCode.DotNet & 0xFF, RunProgram("-iiomr -checks", null));
+            Assert.Equal(0, RunProgram("-iiomr -checks", 528040));
+        }
+
+        [Fact]
+        public void AnotherInstanceIsRefused()
+        {
+            Assert.False(Validate(new ManualResetEvent(false), new[] { "-iiomr" }, null, out var code));
+            Assert.Equal((int)RunnerErrorCode.ProductInstall, code);
+        }
+
+        [Fact]
+        public void UserWithoutRightsIsRefused()
+        {
+            ExtractorProperties.Value.ParseCmd(new[] { "-iiomr" });
+            var props = (ExtractorProperties)ExtractorProperties.Value.Clone();
+            typeof(ExtractorProperties).GetProperty(nameof(ExtractorProperties.IsAdmin)).SetValue(props, false);
+            Assert.False(Validate(new ManualResetEvent(true), new[] { "-iiomr" }, props, out var code));
+            Assert.Equal((int)RunnerErrorCode.NoRights, code);
+        }
+
+        [Fact]
+        public void ForceAndExtractOnlySkipTheOtherChecksButNotTheSignature()
+        {
+            Assert.False(Validate(new ManualResetEvent(false), new[] { "-force" }, null, out var code));
+            Assert.Equal((int)RunnerErrorCode.InvalidCert, code);
+            Assert.True(Validate(new ManualResetEvent(false), new[] { "-force", "-iiomr" }, null, out code));
+            Assert.True(Validate(new ManualResetEvent(false), new[] { "-x:" + Path.GetTempPath(), "-iiomr" }, null, out code));
+            Assert.Equal(0, code);
+        }
+
+        [Fact]
+        public void ExtractsThePackageIntoTheFolderWithProgress()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "extract-" + Guid.NewGuid().ToString("N"));
+            var progress = new List<double>();
+            using (var runner = new Runner(LogWrapper.Instance.Options, new[] { "-x:" + folder }))
+            {
+                runner.CurrentProcessEvent += (sender, args) => progress.Add(args.Progress);
+                Assert.Equal(0, runner.Run());
+            }
+            Assert.True(File.Exists(Path.Combine(folder, "setup.exe")));
+            Assert.Equal(100d, progress[progress.Count - 1]);
+            Directory.Delete(folder, true);
+        }
+    }
+}
