@@ -12,7 +12,8 @@ namespace InstallerExtractorRes
     internal sealed class WindowInteractionService : IDisposable
     {
         private readonly Runner _runner;
-        private SplashScreen _splashWindow;
+        private volatile SplashScreen _splashWindow;
+        private volatile bool _shutDown;
 
         public WindowInteractionService(Runner runner)
         {
@@ -50,6 +51,8 @@ namespace InstallerExtractorRes
         {
             _splashWindow = _splashWindow ?? CreateWindow();
             _splashWindow?.InitSplashScreen(eventArgs);
+            // The runner may have finished before the window was made.
+            if (_shutDown) CloseWindow();
             ShowWindow();
         }
 
@@ -58,6 +61,7 @@ namespace InstallerExtractorRes
 
         private void RunnerOnShutDownEvent(object sender, EventArgs eventArgs)
         {
+            _shutDown = true;
             CloseWindow();
         }
 
