@@ -28,9 +28,13 @@ namespace Tests
         {
             using (var run = new AgentRun())
             {
+                var parameters = File.ReadAllText(Path.Combine(run.Share, "parameters.xml"));
                 File.Delete(Path.Combine(run.Share, "parameters.xml"));
                 run.Start(run.Share);
                 run.WaitForLog("Creating timer for download initial file");
+                File.WriteAllText(Path.Combine(run.Share, "parameters.xml"), parameters);
+                run.WaitForLog("All initial files downloaded", 90);
+                run.WaitForLog("Creating timer for checking commands.xml");
                 run.Stop();
                 Assert.Contains("Service stopped", run.LogText());
             }
