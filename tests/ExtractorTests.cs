@@ -16,34 +16,39 @@ namespace Tests
         private static readonly string Folder = Path.GetDirectoryName(typeof(ExtractorTests).Assembly.Location);
 
         // The program itself under mono, with a registry of its own; an exit code keeps its low 8 bits here.
-        private static int RunProgram(string args, int? dotNetRelease)
+        // With fullDrive it runs in a root of its own: a small file system, filled, with the system's folders bound into it.
+        private static int RunProgram(string args, int? dotNetRelease, bool fullDrive = false)
         {
-            var registry = Path.Combine(Path.GetTempPath(), "registry-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(registry);
+            var work = Path.Combine(Path.GetTempPath(), "extractor-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(work);
             try
             {
+                foreach (var file in new[] { "InstallerExtractor.exe", "libwintrust.so" })
+                    File.Copy(Path.Combine(Folder, file), Path.Combine(work, file));
                 if (dotNetRelease != null)
-                    Start(Path.Combine(AgentRun.Repository, "stubs", "bin", "Debug", "net48", "stub.exe"), "", registry, "netfx_" + dotNetRelease);
-                return Start(Path.Combine(Folder, "InstallerExtractor.exe"), args, registry, null);
+                {
+                    File.Copy(Path.Combine(AgentRun.Repository, "stubs", "bin", "Debug", "net48", "stub.exe"), Path.Combine(work, $"netfx_{dotNetRelease}.exe"));
+                    Start(work, "mono", Path.Combine(work, $"netfx_{dotNetRelease}.exe"));
+                }
+                var program = "/usr/bin/mono " + Path.Combine(work, "InstallerExtractor.exe") + " " + args;
+                return fullDrive
+                    ? Start(work, "sh", "-c \"set -e; cd " + work + "; dd if=/dev/zero of=img bs=1k count=256 2>/dev/null; mkfs.ext2 -q -F img; mkdir root; " +
+                                       "unshare -m sh -c 'mount -o loop img root; for d in usr lib lib64 bin etc proc dev tmp; do [ -e /$d ] && mkdir root/$d && mount --bind /$d root/$d; done; " +
+                                       "dd if=/dev/zero of=root/fill bs=1k 2>/dev/null || true; chroot root " + program + "'\"")
+                    : Start(work, "sh", "-c \"" + program + "\"");
             }
             finally
             {
-                if (Directory.Exists(registry)) Directory.Delete(registry, true);
+                Directory.Delete(work, true);
             }
         }
 
-        private static int Start(string exe, string args, string registry, string copyName)
+        private static int Start(string work, string fileName, string args)
         {
-            if (copyName != null)
-            {
-                var copy = Path.Combine(registry, copyName + ".exe");
-                File.Copy(exe, copy, true);
-                exe = copy;
-            }
-            var info = new ProcessStartInfo("mono", exe + " " + args) { UseShellExecute = false };
-            info.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
+            var info = new ProcessStartInfo(fileName, args) { UseShellExecute = false };
+            info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(work, "registry");
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            info.EnvironmentVariables["STUB_DIR"] = registry;
+            info.EnvironmentVariables["STUB_DIR"] = work;
             using (var process = Process.Start(info))
             {
                 process.WaitForExit();
@@ -68,6 +73,12 @@ namespace Tests
         {
             Assert.Equal((int)RunnerErrorCode.DotNet & 0xFF, RunProgram("-iiomr -checks", null));
             Assert.Equal(0, RunProgram("-iiomr -checks", 528040));
+        }
+
+        [Fact]
+        public void FullDriveIsRefused()
+        {
+            Assert.Equal((int)RunnerErrorCode.NotEnough, RunProgram("-iiomr -checks", 528040, true));
         }
 
         [Fact]
