@@ -65,7 +65,7 @@ namespace Tests
         {
             using (var run = InstallRun(Command(1, "InstallProduct") + Command(2, "SelfDestruction")))
             {
-                run.ExitCodes("client_4.5.1", 3);
+                run.ExitCode("client_4.5.1", 3);
                 RunToFree(run, run.Share);
                 Assert.Contains("<Result>Fail</Result>", run.ShareReport());
                 Assert.Contains("<ErrorCode>3</ErrorCode>", run.ShareReport());
@@ -80,7 +80,7 @@ namespace Tests
             using (var run = InstallRun(Command(1, "InstallProduct", "GoTo", 3) + Command(2, "SelfDestruction") +
                                         Command(3, "InstallProduct", "Continue") + Command(4, "SelfDestruction")))
             {
-                run.ExitCodes("client_4.5.1", 3);
+                run.ExitCode("client_4.5.1", 3);
                 RunToFree(run, run.Share);
                 Assert.Equal(2, Regex.Matches(run.Calls(), "client_4.5.1 -quiet").Count);
                 Assert.Single(Regex.Matches(run.Calls(), "cmd /c"));
@@ -168,7 +168,7 @@ namespace Tests
         {
             using (var run = KeySetupRun("manual", Command(1, "InstallProduct") + Command(2, "RunRocKeySetup")))
             {
-                run.ExitCodes("rks_notif", 5);
+                run.ExitCode("rks_notif", 5);
                 run.Start(run.Share);
                 run.WaitForLog("Creating rks timer with period - 300000 msec");
                 Assert.Contains("<State>Wait</State>", run.ShareReport());

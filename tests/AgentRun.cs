@@ -21,10 +21,10 @@ namespace Tests
         public string StubDir => Path.Combine(Root, "stub");
         private string Lock => Path.Combine(Root, "agent.lock");
         public static readonly string Repository = FindRepository(AppDomain.CurrentDomain.BaseDirectory);
-        private static readonly string StubBuild = Path.Combine(Repository, "stubs", "bin", "Debug", "net48");
+        public static readonly string StubBuild = Path.Combine(Repository, "stubs", "bin", "Debug", "net48");
         private Process _service;
 
-        public AgentRun(string parametersInner = "", string commandsInner = "", string watermark = "c1")
+        public AgentRun(string parametersInner = "", string commandsInner = "")
         {
             Directory.CreateDirectory(Agent);
             Directory.CreateDirectory(Share);
@@ -35,7 +35,7 @@ namespace Tests
             File.WriteAllText(Path.Combine(Share, "parameters.xml"),
                 $"<Root><AgentId>a1</AgentId><Watermark>p1</Watermark><CommandFile>{Share}/commands.xml</CommandFile>" +
                 $"<StartTime>2020-01-01T00:00:00Z</StartTime><CheckForNewCommandsMinutes>1</CheckForNewCommandsMinutes><TimeToLiveDays>30</TimeToLiveDays>{parametersInner.Replace("SHARE", Share)}</Root>");
-            WriteCommands(commandsInner, watermark);
+            WriteCommands(commandsInner, "c1");
         }
 
         private static string FindRepository(string dir) =>
@@ -47,10 +47,10 @@ namespace Tests
             File.Copy(Path.Combine(StubBuild, "stub.exe"), path, true);
         }
 
-        public void ExitCodes(string stub, params int[] codes)
+        public void ExitCode(string stub, int code)
         {
             Directory.CreateDirectory(StubDir);
-            File.WriteAllLines(Path.Combine(StubDir, stub + ".exit"), Array.ConvertAll(codes, c => c.ToString()));
+            File.WriteAllText(Path.Combine(StubDir, stub + ".exit"), code.ToString());
         }
 
         public string Calls() => File.Exists(Path.Combine(StubDir, "calls.log")) ? File.ReadAllText(Path.Combine(StubDir, "calls.log")) : "";

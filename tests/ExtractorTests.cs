@@ -27,15 +27,15 @@ namespace Tests
                     File.Copy(Path.Combine(Folder, file), Path.Combine(work, file));
                 if (dotNetRelease != null)
                 {
-                    File.Copy(Path.Combine(AgentRun.Repository, "stubs", "bin", "Debug", "net48", "stub.exe"), Path.Combine(work, $"netfx_{dotNetRelease}.exe"));
+                    File.Copy(Path.Combine(AgentRun.StubBuild, "stub.exe"), Path.Combine(work, $"netfx_{dotNetRelease}.exe"));
                     Start(work, "mono", Path.Combine(work, $"netfx_{dotNetRelease}.exe"));
                 }
-                var program = "/usr/bin/mono " + Path.Combine(work, "InstallerExtractor.exe") + " " + args;
+                var program = Path.Combine(work, "InstallerExtractor.exe") + " " + args;
                 return fullDrive
                     ? Start(work, "sh", "-c \"set -e; cd " + work + "; dd if=/dev/zero of=img bs=1k count=256 2>/dev/null; mkfs.ext2 -q -F img; mkdir root; " +
                                        "unshare -m sh -c 'mount -o loop img root; for d in usr lib lib64 bin etc proc dev tmp; do [ -e /$d ] && mkdir root/$d && mount --bind /$d root/$d; done; " +
-                                       "dd if=/dev/zero of=root/fill bs=1k 2>/dev/null || true; chroot root " + program + "'\"")
-                    : Start(work, "sh", "-c \"" + program + "\"");
+                                       "dd if=/dev/zero of=root/fill bs=1k 2>/dev/null || true; chroot root /usr/bin/mono " + program + "'\"")
+                    : Start(work, "mono", program);
             }
             finally
             {
