@@ -67,8 +67,9 @@ namespace Tests
             {
                 run.ExitCode("client_4.5.1", 3);
                 RunToFree(run, run.Share);
-                Assert.Contains("<Result>Fail</Result>", run.ShareReport());
-                Assert.Contains("<ErrorCode>3</ErrorCode>", run.ShareReport());
+                Assert.Equal("Fail", Element(run.ShareReport(), "/Root/InstallProduct/Result"));
+                Assert.Equal("300", Element(run.ShareReport(), "/Root/InstallProduct/ResultCode"));
+                Assert.Equal("-1", Element(run.ShareReport(), "/Root/InstallProduct/ErrorCode"));
                 Assert.DoesNotContain("<Command>", run.Private("commands.private.xml"));
                 Assert.DoesNotContain("cmd ", run.Calls());
             }

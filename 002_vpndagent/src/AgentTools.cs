@@ -225,8 +225,6 @@ namespace vpndagent
             }
 
 
-            // Установщику нужна перезагрузка - команда завершится после нее
-            commandNotCompleted = (int)ErrorCodes.needReboot == retCode;
             ReportStepResult(ref report, "/Root/InstallProduct", data, "Success", "0", retCode.ToString());
             return retCode;
         }
@@ -297,8 +295,7 @@ namespace vpndagent
         {
             LogWrapper.WriteLine("Processing installation error code");
 
-            // Неизвестный код ошибки остается ошибкой
-            int retCode = errorCode;
+            int retCode = 0;
 
             //Если возникла потребность накатить патчи
             if (536870912 == errorCode)
