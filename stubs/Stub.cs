@@ -1,8 +1,8 @@
 // Stand-in for the Windows programs that the deploy agent starts: the product setup
 // (<productid>_<version>.exe), the .NET Framework setup (netfx_<release>.exe), wusa.exe,
 // msiexec.exe, the rollout client (WindowsPaths.RocKeySetupName, in the product folder),
-// the notifiers (rbt_notif.exe, rks_notif.exe) and cmd.exe. One program, copied under each
-// name; it acts by its own file name.
+// the notifiers (rbt_notif.exe, rks_notif.exe), cmd.exe, and the setup.exe that the setup
+// bootstrapper carries. One program, copied under each name; it acts by its own file name.
 // Each call is recorded in $STUB_DIR/calls.log (default: the stub's folder). The exit code is
 // the first line of $STUB_DIR/<name>.exit (0 without it); a line is used up per call while more
 // than one is left. On 0 or 3010 the setups record what they installed in the registry, as

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using InstallerExtractor;
 using Xunit;
@@ -121,6 +122,27 @@ namespace Tests
             Assert.True(File.Exists(Path.Combine(folder, "setup.exe")));
             Assert.Equal(100d, progress[progress.Count - 1]);
             Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void StartsTheCarriedSetupFromATemporaryFolderWithTheOtherArgumentsAndReturnsItsCode()
+        {
+            var stubDir = Path.Combine(Path.GetTempPath(), "setup-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(stubDir);
+            File.WriteAllText(Path.Combine(stubDir, "setup.exit"), "7");
+            Environment.SetEnvironmentVariable("STUB_DIR", stubDir);
+            var runner = new Runner(LogWrapper.Instance.Options, new[] { "-force", "-iiomr", "-checks", "-q", "INSTALLDIR=a b" });
+            var folder = (string)typeof(Runner).GetField("_folder", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(runner);
+            using (runner)
+            {
+                Assert.Equal(7, runner.Run());
+                Assert.StartsWith(Path.GetTempPath(), folder);
+                Assert.True(File.Exists(Path.Combine(folder, "setup.exe")));
+            }
+            Assert.Equal("setup -q INSTALLDIR=a b", File.ReadAllText(Path.Combine(stubDir, "calls.log")).Trim());
+            Assert.False(Directory.Exists(folder));
+            Environment.SetEnvironmentVariable("STUB_DIR", null);
+            Directory.Delete(stubDir, true);
         }
     }
 }
