@@ -18,7 +18,8 @@ namespace Tests
 
         // The program itself under mono, with a registry of its own; an exit code keeps its low 8 bits here.
         // With fullDrive it runs in a root of its own: a small file system, filled, with the system's folders bound into it.
-        private static int RunProgram(string args, int? dotNetRelease, bool fullDrive = false)
+        // With asUser it runs as a user who may write to the shared folder but not to the administrators' one.
+        private static int RunProgram(string args, int? dotNetRelease, bool fullDrive = false, bool asUser = false)
         {
             var work = Path.Combine(Path.GetTempPath(), "extractor-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(work);
@@ -32,6 +33,9 @@ namespace Tests
                     Start(work, "mono", Path.Combine(work, $"netfx_{dotNetRelease}.exe"));
                 }
                 var program = Path.Combine(work, "InstallerExtractor.exe") + " " + args;
+                if (asUser)
+                    return Start(work, "unshare", "-m sh -c \"mkdir -p /usr/share/Vendor /usr/share/Vendor.Admin; mount -t tmpfs -o mode=777 none /usr/share/Vendor; " +
+                                                  "mount -t tmpfs -o mode=755 none /usr/share/Vendor.Admin; setpriv --reuid=nobody --regid=nogroup --clear-groups mono " + program + "\"");
                 return fullDrive
                     ? Start(work, "sh", "-c \"set -e; cd " + work + "; dd if=/dev/zero of=img bs=1k count=256 2>/dev/null; mkfs.ext2 -q -F img; mkdir root; " +
                                        "unshare -m sh -c 'mount -o loop img root; for d in usr lib lib64 bin etc proc dev tmp; do [ -e /$d ] && mkdir root/$d && mount --bind /$d root/$d; done; " +
@@ -97,6 +101,7 @@ namespace Tests
             typeof(ExtractorProperties).GetProperty(nameof(ExtractorProperties.IsAdmin)).SetValue(props, false);
             Assert.False(Validate(new ManualResetEvent(true), new[] { "-iiomr" }, props, out var code));
             Assert.Equal((int)RunnerErrorCode.NoRights, code);
+            Assert.Equal((int)RunnerErrorCode.NoRights & 0xFF, RunProgram("-iiomr -checks", null, asUser: true));
         }
 
         [Fact]
@@ -107,6 +112,15 @@ namespace Tests
             Assert.True(Validate(new ManualResetEvent(false), new[] { "-force", "-iiomr" }, null, out code));
             Assert.True(Validate(new ManualResetEvent(false), new[] { "-x:" + Path.GetTempPath(), "-iiomr" }, null, out code));
             Assert.Equal(0, code);
+        }
+
+        [Fact]
+        public void StringValueIsSetUnderAKeyNotYetMade()
+        {
+            var key = @"SOFTWARE\ExtractorTest" + Guid.NewGuid().ToString("N");
+            RegistryHelpers.SetStringValue(key, "Name", "value");
+            Assert.Equal("value", RegistryHelpers.GetRegistryValue(key, "Name", RegistryHelpers.GetRegistryView(key).Value));
+            Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(key);
         }
 
         [Fact]

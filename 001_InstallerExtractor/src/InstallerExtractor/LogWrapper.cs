@@ -246,7 +246,17 @@ namespace InstallerExtractor
 
                 foreach (var path in sharedPaths)
                 {
-                    Directory.CreateDirectory(path.Key);
+                    try
+                    {
+                        Directory.CreateDirectory(path.Key);
+                    }
+                    catch (Exception ex) when (ex.IsOverallHandledException())
+                    {
+                        // A folder that can't be made is logged; without the log folder the messages are shown instead.
+                        InitializationErrors.Add(new KeyValuePair<string, Exception>(nameof(CreateLogsFolder), ex));
+                        if (path.Key == Options.LogPath) Options.LogPath = null;
+                        continue;
+                    }
 
                     if (path.Value)
                     {

@@ -61,7 +61,7 @@ namespace InstallerExtractor
         {
             using (var key = GetRegistryKey32(keyPath) ?? GetRegistryKey(keyPath))
             {
-                SetValueRegistryKey(keyPath, keyName, value, key.View, RegistryValueKind.String);
+                SetValueRegistryKey(keyPath, keyName, value, key?.View ?? SystemView, RegistryValueKind.String);
             }
         }
 

@@ -99,9 +99,9 @@ namespace InstallerExtractorRes
             catch (Exception ex) when (ex.IsOverallHandledException())
             {
                 ex.HandleException(nameof(GifImage) + ":Initialize");
-                // Failures accepted by the shared filter are logged and then rethrown, so an
-                // unparsable source aborts initialization.
-                throw;
+                // An unparsable source, such as the empty default before GifSource is set, is
+                // logged and leaves _isInitialized false, so a later start tries again.
+                return;
             }
 
             try

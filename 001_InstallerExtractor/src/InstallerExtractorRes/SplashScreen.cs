@@ -186,6 +186,9 @@ namespace InstallerExtractorRes
                     // Close runs synchronously. The Closed handler then shuts the dispatcher down,
                     // which ends StartWindow's loop.
                     Dispatcher.Invoke((Action) Close);
+                    // Nothing waits on the events once the window is closed.
+                    _closeSplashScreenWindow.Dispose();
+                    _finishedWait.Dispose();
                     break;
                 default:
                     throw new ArgumentOutOfRangeException("closeEvent");
