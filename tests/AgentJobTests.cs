@@ -39,7 +39,7 @@ namespace Tests
         [Fact]
         public void InstallsDotNetAndProductThenFindsTheSameVersionInstalled()
         {
-            using (var run = InstallRun(Command(1, "InstallProduct") + Command(2, "InstallProduct")))
+            using (var run = InstallRun(Command(1, "InstallProduct") + "<!-- again -->" + Command(2, "InstallProduct")))
             {
                 RunToFree(run, run.Share);
                 Assert.Contains("netfx_528040 /q /norestart", run.Calls());
@@ -169,16 +169,20 @@ namespace Tests
         {
             using (var run = KeySetupRun("manual", Command(1, "InstallProduct") + Command(2, "RunRocKeySetup")))
             {
-                run.ExitCode("rks_notif", 5);
+                // The user asks to be reminded in a minute, then in five.
+                Directory.CreateDirectory(run.StubDir);
+                File.WriteAllText(Path.Combine(run.StubDir, "rks_notif.exit"), "1\n5");
                 run.Start(run.Share);
-                run.WaitForLog("Creating rks timer with period - 300000 msec");
+                run.WaitForLog("Creating rks timer with period - 60000 msec");
                 Assert.Contains("<State>Wait</State>", run.ShareReport());
                 Assert.Contains("rks_notif 60", run.Calls());
-                Assert.Equal("5", Element(run.Private("parameters.private.xml"), "/Root/RunRocKeySetup/NotifyPeriodMinutes"));
+                Assert.Equal("1", Element(run.Private("parameters.private.xml"), "/Root/RunRocKeySetup/NotifyPeriodMinutes"));
 
                 Process.Start(Path.Combine(run.StubDir, "products", "client", vpndagent.WindowsPaths.RocKeySetupName)).WaitForExit();
                 run.WaitForLog("Processing commands ends successfully", 180);
                 run.Stop();
+                Assert.Contains("Creating rks timer with period - 300000 msec", run.LogText());
+                Assert.Single(Regex.Matches(run.LogText(), "Creating wait key timer"));
                 Assert.Equal("Success", Element(run.ShareReport(), "/Root/RunRocKeySetup/Run/Result"));
                 Assert.Equal("Free", Element(run.ShareReport(), "/Root/State"));
             }
@@ -192,6 +196,7 @@ namespace Tests
                 File.WriteAllText(Path.Combine(run.Share, "commands.xml"), "<Root><Watermark>c1</Watermark><Timestamp>2020-01-01T00:00:00</Timestamp></Root>");
                 run.Start(run.Share);
                 run.WaitForLog("Starting " + Path.Combine(run.Agent, "sd.bat"), 90);
+                run.WaitFor(() => Regex.Matches(run.LogText(), "Creating timer for checking commands.xml").Count == 2, "check timer after it");
                 run.Stop();
                 Assert.Contains("Self Destruction", run.LogText());
                 Assert.Contains("sc delete vpndagent", File.ReadAllText(Path.Combine(run.Agent, "sd.bat")));
@@ -219,8 +224,12 @@ namespace Tests
         {
             using (var run = new AgentRun())
             {
+                // The first check finds no commands file on the share; a later one takes it up.
+                File.Delete(Path.Combine(run.Share, "commands.xml"));
                 run.Start(run.Share);
-                run.WaitForLog("Command files are equal", 90);
+                run.WaitForLog("Error dowloading file - " + Path.Combine(run.Share, "commands.xml"));
+                run.WriteCommands("", "c1");
+                run.WaitForLog("Command files are equal", 150);
                 run.WriteCommands(Command(1, "SelfDestruction"), "c2");
                 run.WaitForLog("Saving new commands.xml", 90);
                 run.WaitForLog("Command - SelfDestruction");

@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using Xunit;
@@ -40,6 +41,12 @@ namespace Tests
             }
         }
     
+        [Fact]
+        public void CommandsOfAFileNotThereAreNone()
+        {
+            Assert.False(new vpndagent.Commands(Path.Combine(Path.GetTempPath(), "none-" + Guid.NewGuid().ToString("N") + ".xml")).CommandExists());
+        }
+
         [Fact]
         public void InstallsAndRemovesTheService()
         {

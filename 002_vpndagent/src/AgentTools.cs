@@ -360,7 +360,7 @@ namespace vpndagent
                 report.ModifyXml("/Root/CurrentStep", "Reboot");
 
                 LogWrapper.WriteLine("Creating rebootRequired file - " + WindowsPaths.Renames["rebootRequired"]);
-                File.Create(WindowsPaths.Renames["rebootRequired"]);
+                File.Create(WindowsPaths.Renames["rebootRequired"]).Dispose();
 
                 // Файл удалится при запуске, во время перезагрузки
                 NativeMethods.MoveFileEx(WindowsPaths.Renames["rebootRequired"], null, MoveFileFlags.DelayUntilReboot);

@@ -76,10 +76,13 @@ namespace vpndagent
             {
                 Data.Commands.Add(GetCommand(xCommand));
 
-                while (xCommand.NextSibling != null)
+                // Comments and other elements beside the commands are not commands.
+                XmlNode xNode = xCommand;
+                while (xNode.NextSibling != null)
                 {
-                    xCommand = (XmlElement)xCommand.NextSibling;
-                    Data.Commands.Add(GetCommand(xCommand));
+                    xNode = xNode.NextSibling;
+                    if (xNode is XmlElement xNext && xNext.Name == "Command")
+                        Data.Commands.Add(GetCommand(xNext));
                 }
             }
         }

@@ -8,7 +8,7 @@ namespace vpndagent
         public string Version;
         public string Watermark;
         public string Timestamp;
-        public List<Command> Commands;
+        public List<Command> Commands = new List<Command>();
     }
 
     public class Command

@@ -47,7 +47,7 @@ namespace vpndagent
             }
             catch (Exception e)
             {
-                LogWrapper.WriteLine(e.InnerException?.Message + e.StackTrace);
+                LogWrapper.WriteLine((e.InnerException ?? e).Message + e.StackTrace);
                 return 1;
             }
         }

@@ -220,7 +220,8 @@ namespace vpndagent
             if ("Free" == State.CurrentState || "Cancel" == State.CurrentState)
             {
                 LogWrapper.WriteLine("Time to check commands.xml");
-                CheckForTiveToLive();
+                // Without a commands file yet there is no last command to count from.
+                if (_commands != null) CheckForTiveToLive();
                 InitialCheckCommandsFile();
             }
             else
@@ -557,7 +558,8 @@ namespace vpndagent
             Tools.FinalPublishReport(_parameters.Data);
             Tools.CreateExitBatFile();
             Tools.RunExitBatFile();
-            FirstCommandEnded(ret);
+            // Reached by the time to live, no command is in the list.
+            if (_commands.CommandExists()) FirstCommandEnded(ret);
             return ret;
         }
 
@@ -683,7 +685,8 @@ namespace vpndagent
         private void LaunchRocKeyNotif()
         {
             LogWrapper.WriteLine("Launching rks notificator");
-            CreateWaitKeysTimer();
+            // A notificator called again by its period timer keeps the wait-keys timer that runs.
+            if (_waitKeysTimer?.Enabled != true) CreateWaitKeysTimer();
             uint timeFromNotif = 0;
             var notifyPeriod = int.Parse(_parameters.Data.RunRocKeySetup.Run.NotifyPeriodMinutes);
             if (!Process.GetProcessesByName("monitor").Any())
