@@ -83,6 +83,8 @@ namespace Tests
             {
                 run.ExitCode("client_4.5.1", 3);
                 RunToFree(run, run.Share);
+                // cmd.exe is started without waiting for it.
+                run.WaitFor(() => run.Calls().Contains("cmd /c"), "cmd call");
                 Assert.Equal(2, Regex.Matches(run.Calls(), "client_4.5.1 -quiet").Count);
                 Assert.Single(Regex.Matches(run.Calls(), "cmd /c"));
             }
@@ -170,8 +172,7 @@ namespace Tests
             using (var run = KeySetupRun("manual", Command(1, "InstallProduct") + Command(2, "RunRocKeySetup")))
             {
                 // The user asks to be reminded in a minute, then in five.
-                Directory.CreateDirectory(run.StubDir);
-                File.WriteAllText(Path.Combine(run.StubDir, "rks_notif.exit"), "1\n5");
+                run.ExitCode("rks_notif", 1, 5);
                 run.Start(run.Share);
                 run.WaitForLog("Creating rks timer with period - 60000 msec");
                 Assert.Contains("<State>Wait</State>", run.ShareReport());

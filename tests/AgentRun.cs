@@ -47,10 +47,11 @@ namespace Tests
             File.Copy(Path.Combine(StubBuild, "stub.exe"), path, true);
         }
 
-        public void ExitCode(string stub, int code)
+        // One code a call, the last one kept for the calls after it.
+        public void ExitCode(string stub, params int[] codes)
         {
             Directory.CreateDirectory(StubDir);
-            File.WriteAllText(Path.Combine(StubDir, stub + ".exit"), code.ToString());
+            File.WriteAllText(Path.Combine(StubDir, stub + ".exit"), string.Join("\n", codes));
         }
 
         public string Calls() => File.Exists(Path.Combine(StubDir, "calls.log")) ? File.ReadAllText(Path.Combine(StubDir, "calls.log")) : "";
