@@ -50,36 +50,36 @@ namespace vpndagent
             LogWrapper.WriteLine("Processing UninstallProduct section");
 
             int retCode = 0;
-            string upgradeCode = "";
+            string productId = "";
 
-            foreach (var upgradeCodeTemp in RegeditPaths.UpgradeCodes)
+            foreach (var product in RegeditPaths.UpgradeCodes)
             {
-                if (data.UninstallProduct.Productid.Equals(upgradeCodeTemp.Key, StringComparison.InvariantCultureIgnoreCase))
+                if (data.UninstallProduct.Productid.Equals(product.Key, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    upgradeCode = upgradeCodeTemp.Key;
+                    productId = product.Key;
                     break;
                 }
             }
 
-            if (string.IsNullOrEmpty(upgradeCode))
+            if (string.IsNullOrEmpty(productId))
             {
-                ReportStepResult(ref report, "/Root/UninstallProduct", data, "Fail", 300.ToString(), "0");
-                return 300;
+                ReportStepResult(ref report, "/Root/UninstallProduct", data, "Fail", StepResults.ReturnFail.ToString(), "0");
+                return StepResults.ReturnFail;
             }
 
             // Ищем установленный продукт по UpgradeCode
             string productCode = "";
-            if (!Tools.IsProductInstalled(upgradeCode, ref productCode))
+            if (!Tools.IsProductInstalled(productId, ref productCode))
             {
-                ReportStepResult(ref report, "/Root/UninstallProduct", data, "Success", 100.ToString(), "0");
+                ReportStepResult(ref report, "/Root/UninstallProduct", data, "Success", StepResults.ReturnSuccessNoNeedToDo.ToString(), "0");
                 return retCode;
             }
             else
             {
                 if (string.IsNullOrEmpty(productCode))
                 {
-                    ReportStepResult(ref report, "/Root/UninstallProduct", data, "Fail", 300.ToString(), "0");
-                    return 300;
+                    ReportStepResult(ref report, "/Root/UninstallProduct", data, "Fail", StepResults.ReturnFail.ToString(), "0");
+                    return StepResults.ReturnFail;
                 }
 
                 bool keepUserData = string.Compare(data.UninstallProduct.KeepUserData, "Yes", true, System.Globalization.CultureInfo.InvariantCulture) == 0;
@@ -122,16 +122,16 @@ namespace vpndagent
                 if (string.Compare(data.RunRocKeySetup.LoadConfig, "yes", true, System.Globalization.CultureInfo.InvariantCulture) == 0)
                 {
                     report.ModifyXml("/Root/CurrentStep", "LoadConfig");
-                    var outFilePath_tmp = Path.Combine(productPath, Path.GetFileName(data.RunRocKeySetup.ConfigFile));
-                    if (!Tools.DownloadFile(data.RunRocKeySetup.ConfigFile, outFilePath_tmp, true))
+                    var outFilePath = Path.Combine(productPath, Path.GetFileName(data.RunRocKeySetup.ConfigFile));
+                    if (!Tools.DownloadFile(data.RunRocKeySetup.ConfigFile, outFilePath, true))
                     {
                         LogWrapper.WriteLine("Error dowloading file - " + data.RunRocKeySetup.ConfigFile);
-                        ReportStepResult(ref report, "/Root/RunRocKeySetup/LoadConfig", data, "Fail", 300.ToString(), "0");
-                        return 300;
+                        ReportStepResult(ref report, "/Root/RunRocKeySetup/LoadConfig", data, "Fail", StepResults.ReturnFail.ToString(), "0");
+                        return StepResults.ReturnFail;
                     }
                 }
 
-                ReportStepResult(ref report, "/Root/RunRocKeySetup/LoadConfig", data, "Success", 0.ToString(), "0");
+                ReportStepResult(ref report, "/Root/RunRocKeySetup/LoadConfig", data, "Success", StepResults.ReturnSuccessNoInfo.ToString(), "0");
                 report.ModifyXml("/Root/RunRocKeySetup/Run/Result", "InProgress");
                 report.ModifyXml("/Root/CurrentStep", "Run");
 
@@ -146,12 +146,12 @@ namespace vpndagent
                         retCode = Tools.IsKeysInitialized(data);
                         if (retCode == 0)
                         {
-                            ReportStepResult(ref report, "/Root/RunRocKeySetup/Run", data, "Success", 0.ToString(), "0");
+                            ReportStepResult(ref report, "/Root/RunRocKeySetup/Run", data, "Success", StepResults.ReturnSuccessNoInfo.ToString(), "0");
                             return retCode;
                         }
                     }
 
-                    ReportStepResult(ref report, "/Root/RunRocKeySetup/Run", data, "Fail", 300.ToString(), "0");
+                    ReportStepResult(ref report, "/Root/RunRocKeySetup/Run", data, "Fail", StepResults.ReturnFail.ToString(), "0");
                     return retCode;
                 }
                 else
@@ -163,8 +163,8 @@ namespace vpndagent
                 }
             }
 
-            ReportStepResult(ref report, "/Root/RunRocKeySetup/LoadConfig", null, "Success", 100.ToString());
-            ReportStepResult(ref report, "/Root/RunRocKeySetup/Run", data, "Success", 100.ToString());
+            ReportStepResult(ref report, "/Root/RunRocKeySetup/LoadConfig", null, "Success", StepResults.ReturnSuccessNoNeedToDo.ToString());
+            ReportStepResult(ref report, "/Root/RunRocKeySetup/Run", data, "Success", StepResults.ReturnSuccessNoNeedToDo.ToString());
             return retCode;
         }
 
@@ -174,30 +174,30 @@ namespace vpndagent
 
             int retCode = 0;
             string source = Tools.Is64BitOperatingSystem ? data.InstallProduct.ProductSourcex64 : data.InstallProduct.ProductSourcex86;
-            string upgradeCode = "";
-            foreach (var upgradeCodeTemp in RegeditPaths.UpgradeCodes)
+            string productId = "";
+            foreach (var product in RegeditPaths.UpgradeCodes)
             {
-                if (data.InstallProduct.Productid.Equals(upgradeCodeTemp.Key, StringComparison.InvariantCultureIgnoreCase))
+                if (data.InstallProduct.Productid.Equals(product.Key, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    upgradeCode = upgradeCodeTemp.Key;
+                    productId = product.Key;
                     break;
                 }
             }
 
-            if (string.IsNullOrEmpty(upgradeCode))
+            if (string.IsNullOrEmpty(productId))
             {
-                ReportStepResult(ref report, "/Root/InstallProduct", data, "Fail", 300.ToString(), "0");
-                return 300;
+                ReportStepResult(ref report, "/Root/InstallProduct", data, "Fail", StepResults.ReturnFail.ToString(), "0");
+                return StepResults.ReturnFail;
             }
 
             // Если такой же продукт установлен, то ловить нечего
-            if (Tools.IsSameVersionOfProductInstalled(upgradeCode, data.InstallProduct.Productversion))
+            if (Tools.IsSameVersionOfProductInstalled(productId, data.InstallProduct.Productversion))
             {
-                ReportStepResult(ref report, "/Root/InstallProduct", data, "Success", 100.ToString(), "0");
+                ReportStepResult(ref report, "/Root/InstallProduct", data, "Success", StepResults.ReturnSuccessNoNeedToDo.ToString(), "0");
                 return retCode;
             }
 
-            LogWrapper.WriteLine("Preparing install: Product - " + upgradeCode + "; Version - " + data.InstallProduct.Productversion);
+            LogWrapper.WriteLine("Preparing install: Product - " + productId + "; Version - " + data.InstallProduct.Productversion);
             
             report.ModifyXml("/Root/InstallProduct/NetFramework/Result", "InProgress");
 
@@ -237,15 +237,15 @@ namespace vpndagent
             if (Tools.GetDotNetFromRegistry(data.InstallProduct.Netframework.Version))
             {
                 report.ModifyXml("/Root/CurrentStep", string.Empty);
-                ReportStepResult(ref report, "/Root/InstallProduct/NetFramework", data, "Success", 100.ToString(), "0");
+                ReportStepResult(ref report, "/Root/InstallProduct/NetFramework", data, "Success", StepResults.ReturnSuccessNoNeedToDo.ToString(), "0");
                 return 0;
             }
 
             if (string.Compare(data.InstallProduct.Netframework.InstallIfRequired, "yes", true, System.Globalization.CultureInfo.InvariantCulture) != 0)
             {
                 LogWrapper.WriteLine("InstallIfRequired != yes. Installation aborted");
-                ReportStepResult(ref report, "/Root/InstallProduct/NetFramework", data, "Fail", 200.ToString(), "0");
-                return 200;
+                ReportStepResult(ref report, "/Root/InstallProduct/NetFramework", data, "Fail", StepResults.ReturnFailNoRights.ToString(), "0");
+                return StepResults.ReturnFailNoRights;
             }
 
             string where = Tools.Is64BitOperatingSystem ? data.InstallProduct.Netframework.Sourcex64 : data.InstallProduct.Netframework.Sourcex86;
@@ -258,8 +258,8 @@ namespace vpndagent
             if (!Tools.DownloadFile(where, outFilePath, false))
             {
                 LogWrapper.WriteLine("Error dowloading file - " + where);
-                ReportStepResult(ref report, "/Root/InstallProduct/NetFramework", data, "Fail", 300.ToString(), "0");
-                return 300;
+                ReportStepResult(ref report, "/Root/InstallProduct/NetFramework", data, "Fail", StepResults.ReturnFail.ToString(), "0");
+                return StepResults.ReturnFail;
             }
 
             int retCode2 = Tools.InstallDotNet(outFilePath);
@@ -298,15 +298,15 @@ namespace vpndagent
             int retCode = 0;
 
             //Если возникла потребность накатить патчи
-            if (536870912 == errorCode)
+            if (MsiReturnCodes.CUSTOM_ERROR_SHA256 == errorCode)
             {
                 report.ModifyXml("/Root/InstallProduct/KbPacket/Result", "InProgress");
                 retCode = ProcessKbPacket(data, ref report);
             }
             //Следующие ошибки - запрос на рестарт
-            else if ((536870913 == errorCode) ||
-                (1618 == errorCode) ||
-                (536870914 == errorCode))
+            else if ((MsiReturnCodes.CUSTOM_ERROR_NEED_REBOOT_AFRER_PREVIOUS_INSTALL == errorCode) ||
+                (MsiReturnCodes.ERROR_INSTALL_ALREADY_RUNNING == errorCode) ||
+                (MsiReturnCodes.CUSTOM_ERROR_REDIST_INSTALL_FAIL == errorCode))
                 retCode = (int)ErrorCodes.needReboot;
 
             return retCode;
@@ -321,8 +321,8 @@ namespace vpndagent
             if (string.Compare(data.InstallProduct.Kbpacket.InstallIfRequired, "yes", true, System.Globalization.CultureInfo.InvariantCulture) != 0)
             {
                 LogWrapper.WriteLine("InstallIfRequired != yes. Installation aborted");
-                ReportStepResult(ref report, "/Root/InstallProduct/KbPacket", data, "Fail", 200.ToString(), "0");
-                return 200;
+                ReportStepResult(ref report, "/Root/InstallProduct/KbPacket", data, "Fail", StepResults.ReturnFailNoRights.ToString(), "0");
+                return StepResults.ReturnFailNoRights;
             }
 
             string where = Tools.Is64BitOperatingSystem ? data.InstallProduct.Kbpacket.Sourcex64 : data.InstallProduct.Kbpacket.Sourcex86;
@@ -340,7 +340,7 @@ namespace vpndagent
 
             LogWrapper.WriteLine("Error dowloading file - " + where);
 
-            ReportStepResult(ref report, "/Root/InstallProduct/KbPacket", data, "Fail", 300.ToString(), "0");
+            ReportStepResult(ref report, "/Root/InstallProduct/KbPacket", data, "Fail", StepResults.ReturnFail.ToString(), "0");
             return -1;
         }
 
