@@ -50,15 +50,15 @@ namespace vpndagent
         /// <summary>
         /// Создает файл отчета или загружает существующий отчет
         /// </summary>
-        /// <param name="pathTofile"></param>
-        public void CreateOrLoadExisting(string pathTofile)
+        /// <param name="pathToFile"></param>
+        public void CreateOrLoadExisting(string pathToFile)
         {
             // The existence check and the file creation run outside the lock, so this path is not
             // guarded against another writer creating the same file.
-            if (!File.Exists(pathTofile))
+            if (!File.Exists(pathToFile))
             {
                 // если файла нет по указанному пути, создаем его
-                var textWriter = new XmlTextWriter(pathTofile, Encoding.UTF8);
+                var textWriter = new XmlTextWriter(pathToFile, Encoding.UTF8);
                 // The new file holds only a declaration and an empty Root element, which is the
                 // minimum the Load below and the /Root paths need.
                 textWriter.WriteStartDocument();
@@ -66,12 +66,12 @@ namespace vpndagent
                 textWriter.WriteEndElement();
                 textWriter.Close();
             }
-            _pathToFile = pathTofile; //запоминаем путь
+            _pathToFile = pathToFile; //запоминаем путь
 
             // Load replaces the whole in-memory document, so nothing from a previously loaded
             // report is kept.
             lock (_syncObject)
-                _xmlDoc.Load(pathTofile); //грузим все в _xmlDoc для удобного доступа и работы
+                _xmlDoc.Load(pathToFile); //грузим все в _xmlDoc для удобного доступа и работы
         }
 
         /// <summary>
@@ -255,10 +255,9 @@ namespace vpndagent
             // missing, the file is still saved unchanged.
             lock (_syncObject)
             {
-                var selectSingleNode = _xmlDoc.SelectSingleNode(rootPath);
-                if (selectSingleNode != null && selectSingleNode[element] != null)
-                    selectSingleNode.RemoveChild(
-                    selectSingleNode[element]);
+                var rootNode = _xmlDoc.SelectSingleNode(rootPath);
+                if (rootNode != null && rootNode[element] != null)
+                    rootNode.RemoveChild(rootNode[element]);
                 // Saving on every call keeps the file current but rewrites the whole document each
                 // time.
                 _xmlDoc.Save(_pathToFile);

@@ -32,12 +32,12 @@ namespace vpndagent
         /// Записывает в лог без указания даты в сообщении
         /// </summary>
         /// <param name="msg"></param>
-        public static void WriteWithoutDataLine(string msg)
+        public static void WriteWithoutDateLine(string msg)
         {
             lock (_syncObject)
             {
                 var sl = new SimpleLog(FolderPath + "vpndagent.log");
-                sl.WriteWithoutDataLine(msg);
+                sl.WriteWithoutDateLine(msg);
                 sl.Close();
             }
         }
@@ -76,7 +76,7 @@ namespace vpndagent
         /// Записывает строку в лог без даты
         /// </summary>
         /// <param name="msg"></param>
-        public void WriteWithoutDataLine(string msg)
+        public void WriteWithoutDateLine(string msg)
         {
             _file.WriteLine(msg + "\n");
             _file.Flush();

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Configuration.Install;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.ServiceProcess;
 
@@ -23,8 +22,8 @@ namespace vpndagent
             Installers.Add(serviceInstaller);
         }
 
-      private static int install_uninstall(bool uninstall, string[] args)
-            {
+        private static int install_uninstall(bool uninstall, string[] args)
+        {
             try
             {
                 var txi = new TransactedInstaller();
@@ -39,11 +38,10 @@ namespace vpndagent
                 {
                     txi.Install(new Hashtable());
                     LogWrapper.WriteLine("Installation successful");
-                    args.ToList().RemoveRange(0, 1);
-                    return (int)ReturnCodes.ERROR_SUCCESS;
+                    return ReturnCodes.ERROR_SUCCESS;
                 }
                 txi.Uninstall(null);
-                return (int)ReturnCodes.ERROR_SUCCESS;
+                return ReturnCodes.ERROR_SUCCESS;
             }
             catch (Exception e)
             {
@@ -61,7 +59,7 @@ namespace vpndagent
                 Directory.CreateDirectory(WindowsPaths.MainFolderLogPath);
             }
             LogWrapper.FolderPath = WindowsPaths.MainFolderLogPath;
-            LogWrapper.WriteWithoutDataLine("----------------------------------------------------------");
+            LogWrapper.WriteWithoutDateLine("----------------------------------------------------------");
             if (null != args && 0 < args.Length)
             {
                 var arg = args[0];

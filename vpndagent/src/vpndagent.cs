@@ -206,14 +206,14 @@ namespace vpndagent
         {
             LogWrapper.WriteLine("Creating timer for checking commands.xml. Timeout - " + _parameters.Data.CheckForNewCommandsMinutes + " minutes.");
             _commandsUpdateTimer = new System.Timers.Timer();
-            _commandsUpdateTimer.Elapsed += InitalCheckCommandsFileByTimer;
+            _commandsUpdateTimer.Elapsed += InitialCheckCommandsFileByTimer;
             _commandsUpdateTimer.Interval = int.Parse(_parameters.Data.CheckForNewCommandsMinutes) * 60000;
             _commandsUpdateTimer.Enabled = true;
             _commandsUpdateTimer.Start();
         }
 
         // Метод вызывается каждый раз, когда таймер тикает;
-        private void InitalCheckCommandsFileByTimer(object source, ElapsedEventArgs e)
+        private void InitialCheckCommandsFileByTimer(object source, ElapsedEventArgs e)
         {
             _commandsUpdateTimer.Stop();
 
@@ -221,7 +221,7 @@ namespace vpndagent
             {
                 LogWrapper.WriteLine("Time to check commands.xml");
                 // Without a commands file yet there is no last command to count from.
-                if (_commands != null) CheckForTiveToLive();
+                if (_commands != null) CheckForTimeToLive();
                 InitialCheckCommandsFile();
             }
             else
@@ -239,7 +239,7 @@ namespace vpndagent
             }
         }
 
-        private void CheckForTiveToLive()
+        private void CheckForTimeToLive()
         {
             var dtFromFile = DateTime.Parse(_commands.Data.Timestamp);
             var timeSpan = DateTime.UtcNow - dtFromFile;
