@@ -21,7 +21,7 @@ namespace InstallerExtractor
             _file.Flush();
         }
 
-        public void WriteWithoutDataLine(string msg)
+        public void WriteWithoutDateLine(string msg)
         {
             _file.WriteLine(msg ?? "");
             _file.Flush();

@@ -86,27 +86,27 @@ namespace InstallerExtractor
             // "-force" must match exactly, in any case. "-x:" matches as a prefix with any value
             // after it. Either switch counts as a forced run.
             var forceRun = args.Any(arg => StringComparer.InvariantCultureIgnoreCase.Equals(arg, "-force"));
-            var x = args.Any(arg => arg.StartsWith("-x:", StringComparison.InvariantCultureIgnoreCase));
+            var extractOnly = args.Any(arg => arg.StartsWith("-x:", StringComparison.InvariantCultureIgnoreCase));
             if (forceRun && verbose) LogWrapper.WriteLine("'-force'...");
-            if (x && verbose) LogWrapper.WriteLine("'-x:'...");
-            return forceRun || x;
+            if (extractOnly && verbose) LogWrapper.WriteLine("'-x:'...");
+            return forceRun || extractOnly;
         }
 
         internal static bool IgnoreSecurityValidation(IEnumerable<string> args)
         {
             // Only an exact "-iiomr", in any case, matches.
-            var silentMode = args.Any(arg => arg.Equals("-iiomr", StringComparison.InvariantCultureIgnoreCase));
-            if (silentMode) 
+            var ignoreValidation = args.Any(arg => arg.Equals("-iiomr", StringComparison.InvariantCultureIgnoreCase));
+            if (ignoreValidation)
                 LogWrapper.WriteLine("'IgnoreSecurityValidation'...");
-            return silentMode;
+            return ignoreValidation;
         }
 
         internal static bool IsOnlyChecks(IEnumerable<string> args)
         {
-            var silentMode = args.Any(arg => StringComparer.InvariantCultureIgnoreCase.Equals(arg, "-checks"));
-            if (silentMode)
+            var onlyChecks = args.Any(arg => StringComparer.InvariantCultureIgnoreCase.Equals(arg, "-checks"));
+            if (onlyChecks)
                 LogWrapper.WriteLine("'-checks'...");
-            return silentMode;
+            return onlyChecks;
         }
 
         private static bool CheckIsQuietMode(IEnumerable<string> args)

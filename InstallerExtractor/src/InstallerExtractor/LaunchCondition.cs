@@ -18,7 +18,7 @@ namespace InstallerExtractor
 
             if (options == null || props == null)
             {
-                errorCode = 1;
+                errorCode = ReturnCodes.UndefinedError;
                 return false;
             }
             var codeTrust = CheckTrust(errorCode, props);
@@ -43,7 +43,7 @@ namespace InstallerExtractor
         }
 
         private static int CheckMemory(int errorCode, Runner run) =>
-            errorCode == 1 || run.CheckMemory()
+            errorCode == ReturnCodes.UndefinedError || run.CheckMemory()
                 ? errorCode
                 : errorCode != 0
                     ? errorCode
@@ -51,7 +51,7 @@ namespace InstallerExtractor
 
         private static int CheckDotNet(int errorCode, RunnerOptions options, ExtractorProperties props)
         {
-            if (errorCode == 1 || props.IsDotNetInstalled) return errorCode;
+            if (errorCode == ReturnCodes.UndefinedError || props.IsDotNetInstalled) return errorCode;
             
             ExtractorMessages.SendToLog.SendErrorDotNetNotInstalled(props.DotNetVersion, options.ProductName);
             return errorCode != 0 
@@ -61,7 +61,7 @@ namespace InstallerExtractor
 
         private static int CheckPrivileges(int errorCode, RunnerOptions options, ExtractorProperties props)
         {
-            if (errorCode == 1 || props.IsAdmin) return errorCode;
+            if (errorCode == ReturnCodes.UndefinedError || props.IsAdmin) return errorCode;
             
             ExtractorMessages.SendToLog.SendErrorNoRights(options.ProductName);
             return errorCode != 0 
@@ -70,22 +70,22 @@ namespace InstallerExtractor
         }
 
         private static int CheckTrust(int errorCode, ExtractorProperties props) =>
-            errorCode == 1 || props.InstallerTrustInfo.RunConfirmed ? errorCode : errorCode != 0
+            errorCode == ReturnCodes.UndefinedError || props.InstallerTrustInfo.RunConfirmed ? errorCode : errorCode != 0
                 ? errorCode
                 : (int) RunnerErrorCode.InvalidCert;
 
         private static int CheckInstance(int errorCode, WaitHandle mutex, IEnumerable<string> args, RunnerOptions options, ExtractorProperties props)
         {
-            if (errorCode == 1)
+            if (errorCode == ReturnCodes.UndefinedError)
                 return errorCode;
 
             // A zero timeout means this never blocks. True means the handle was signalled, which
             // for a mutex means it was acquired.
-            var multipleInstanceDetected = mutex.WaitOne(0, false);
+            var mutexAcquired = mutex.WaitOne(0, false);
             // If the handle was not acquired, this fails unless the run is quiet and has the exact
             // "-quiet" switch. "-q" and "-s" do not count here.
-            if (props.IsQuietMode && !IsUpdateEntity(args) && !multipleInstanceDetected ||
-                !props.IsQuietMode && !multipleInstanceDetected)
+            if (props.IsQuietMode && !IsUpdateEntity(args) && !mutexAcquired ||
+                !props.IsQuietMode && !mutexAcquired)
             {
                 ExtractorMessages.SendToLog.SendAttentionAnotherInstance(options.ProductName);
                 return errorCode != 0

@@ -102,14 +102,14 @@ namespace InstallerExtractor
         /// Log message without date header.
         /// </summary>
         /// <param name="msg">Message</param>
-        internal void WriteDebugWithoutDataLine(string msg)
+        internal void WriteDebugWithoutDateLine(string msg)
         {
             lock (SyncObject)
             {
                 if (Options.LogPath.IsNotNullOrWhiteSpace())
                 {
                     var log = new ExtractorLog(Path.Combine(Options.LogPath, LogFileName));
-                    log.WriteWithoutDataLine(msg);
+                    log.WriteWithoutDateLine(msg);
                     log.Close();
                 }
             }
@@ -134,7 +134,7 @@ namespace InstallerExtractor
         {
             CheckErrors(this);
 
-            WriteDebugWithoutDataLine("----------------------------------------------------------");
+            WriteDebugWithoutDateLine("----------------------------------------------------------");
 
             using (var proc = Process.GetCurrentProcess())
             {
@@ -178,9 +178,9 @@ namespace InstallerExtractor
                     }
                 }
 
-                var rules = GetProductName();
+                var productName = GetProductName();
 
-                Options.ProductName = GetProductFullName(rules.IsNotNullOrWhiteSpace() ? rules : product);
+                Options.ProductName = GetProductFullName(productName.IsNotNullOrWhiteSpace() ? productName : product);
             }
         }
 
@@ -233,14 +233,14 @@ namespace InstallerExtractor
                 var adminPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), GetCompanyFolderName() + ".Admin");
                 Options.LogPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), string.Format(GetLogsRelatedPath(), Options.ProductName));
 
-                var commomData = Path.Combine(commonPath, "InstallerData");
+                var commonData = Path.Combine(commonPath, "InstallerData");
                 var adminData = Path.Combine(adminPath, "InstallerData");
 
 
                 var sharedPaths = new List<KeyValuePair<string, bool>>();
                 sharedPaths.Add(new KeyValuePair<string, bool>(commonPath, false));
                 sharedPaths.Add(new KeyValuePair<string, bool>(adminPath, false));
-                sharedPaths.Add(new KeyValuePair<string, bool>(commomData, true));
+                sharedPaths.Add(new KeyValuePair<string, bool>(commonData, true));
                 sharedPaths.Add(new KeyValuePair<string, bool>(adminData, true));
                 sharedPaths.Add(new KeyValuePair<string, bool>(Options.LogPath, true));
 
@@ -334,7 +334,7 @@ namespace InstallerExtractor
         {
             if (InitializationErrors.Any())
             {
-                log.WriteDebugWithoutDataLine("----------------------------------------------------------");
+                log.WriteDebugWithoutDateLine("----------------------------------------------------------");
             }
 
             foreach (var ex in InitializationErrors)

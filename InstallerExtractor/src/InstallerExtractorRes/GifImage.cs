@@ -89,12 +89,12 @@ namespace InstallerExtractorRes
 
         private void Initialize()
         {
-            var _gifFilePath = GetSplashScreenUri();
+            var gifFilePath = GetSplashScreenUri();
             Uri parseUri;
 
             try
             {
-                parseUri = new Uri(_gifFilePath, UriKind.Absolute);
+                parseUri = new Uri(gifFilePath, UriKind.Absolute);
             }
             catch (Exception ex) when (ex.IsOverallHandledException())
             {
