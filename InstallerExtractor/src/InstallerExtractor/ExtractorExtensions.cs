@@ -80,8 +80,7 @@ namespace InstallerExtractor
         {
             try
             {
-                Guid guid;
-                if (!Guid.TryParse(name, out guid))
+                if (!Guid.TryParse(name, out _))
                 {
                     return name;
                 }

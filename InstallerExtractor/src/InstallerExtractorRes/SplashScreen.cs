@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Windows.Media;
@@ -122,8 +121,7 @@ namespace InstallerExtractorRes
         {
             // Once the window's dispatcher thread has ended, updates are dropped instead of being
             // queued.
-            var nowait = Dispatcher?.Thread.IsAlive != true;
-            if (nowait) return;
+            if (Dispatcher?.Thread.IsAlive != true) return;
             Dispatcher.BeginInvoke((Action) delegate
             {
                 // Blank text keeps the previous description. Progress is always applied.
@@ -137,9 +135,9 @@ namespace InstallerExtractorRes
                 // Long operations, and callers passing showWindow false, update the text without
                 // showing or activating the window again.
                 if (!showWindow || args.LongOperation)
-                                  return;
-                              Show();
-                              Activate();
+                    return;
+                Show();
+                Activate();
             });
         }
 
@@ -167,7 +165,7 @@ namespace InstallerExtractorRes
                 // fire again at once.
                 _closeSplashScreenWindow.Reset();
                 var events = new WaitHandle[] {_closeSplashScreenWindow, _finishedWait};
-                waitResult = (SplashScreenCloseEventsKind) WaitHandle.WaitAny(events.Cast<WaitHandle>().ToArray());
+                waitResult = (SplashScreenCloseEventsKind) WaitHandle.WaitAny(events);
             }
             catch (Exception ex) when (ex.IsOverallHandledException())
             {
@@ -185,7 +183,7 @@ namespace InstallerExtractorRes
                 case SplashScreenCloseEventsKind.InternalEvent:
                     // Close runs synchronously. The Closed handler then shuts the dispatcher down,
                     // which ends StartWindow's loop.
-                    Dispatcher.Invoke((Action) Close);
+                    Dispatcher.Invoke(Close);
                     // Nothing waits on the events once the window is closed.
                     _closeSplashScreenWindow.Dispose();
                     _finishedWait.Dispose();
