@@ -304,7 +304,7 @@ namespace vpndagent
                 retCode = ProcessKbPacket(data, ref report);
             }
             //Следующие ошибки - запрос на рестарт
-            else if ((MsiReturnCodes.CUSTOM_ERROR_NEED_REBOOT_AFRER_PREVIOUS_INSTALL == errorCode) ||
+            else if ((MsiReturnCodes.CUSTOM_ERROR_NEED_REBOOT_AFTER_PREVIOUS_INSTALL == errorCode) ||
                 (MsiReturnCodes.ERROR_INSTALL_ALREADY_RUNNING == errorCode) ||
                 (MsiReturnCodes.CUSTOM_ERROR_REDIST_INSTALL_FAIL == errorCode))
                 retCode = (int)ErrorCodes.needReboot;

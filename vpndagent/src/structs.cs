@@ -54,7 +54,7 @@ namespace vpndagent
         public const int ERROR_PRODUCT_VERSION = 1638;
         public const int ERROR_SUCCESS_REBOOT_REQUIRED = 3010;
         public const int CUSTOM_ERROR_SHA256 = 0x20000000;
-        public const int CUSTOM_ERROR_NEED_REBOOT_AFRER_PREVIOUS_INSTALL = 0x20000001;
+        public const int CUSTOM_ERROR_NEED_REBOOT_AFTER_PREVIOUS_INSTALL = 0x20000001;
         public const int CUSTOM_ERROR_REDIST_INSTALL_FAIL = 0x20000002;
         public const int ERROR_NO_TOKEN = 1008;
         public const int ERROR_NOT_LOGGED_ON = 1245;
